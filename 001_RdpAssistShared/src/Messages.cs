@@ -24,3 +24,13 @@ public sealed record HelloRequest(
     HostSettingsInfo Host);
 
 public sealed record HelloResult(bool Ok, string Error, string DeviceCode, string ServerVersion);
+
+public enum SessionState { Pending, Accepted, Connected, Ended }
+
+public enum EndReason { NoResponse, ConnectFailed, ControllerLeft, PeerDeclined, PeerBusy, Expired, PeerOffline, PeerEnded, Admin }
+
+/// <summary>云端推送的会话状态变化；Detail 只在结束时可能带说明。</summary>
+public sealed record SessionUpdateMessage(Guid SessionId, SessionState State, EndReason Reason, string? Detail);
+
+/// <summary>会话双方之间转发的指令（view-only、file-offer、file-received）。</summary>
+public sealed record PeerCommandMessage(Guid SessionId, string Command, string? Arg);
