@@ -95,16 +95,23 @@ public partial class SettingsWindow : Window
         _s.AllowFileTransfer = AllowFiles.IsChecked == true;
         _s.HighFrameRate = HighFrameRate.IsChecked == true;
         _s.HardwareEncoding = HardwareEncoding.IsChecked == true;
+        _s.StayOnlineWhenLocked = StayOnline.IsChecked == true;
 
         try
         {
             // Tweaks are applied before the file is written. If either step throws, the dialog
-            // stays open and Result stays null.
+            // stays open and Result stays null. The logon task is touched only when the box
+            // changed, and AutoStart is written after that succeeds, so a failure is retried on the
+            // next save.
+            if (_s.AutoStart != (AutoStart.IsChecked == true))
+                SystemConfigurator.SetAutoStart(AutoStart.IsChecked == true);
+            _s.AutoStart = AutoStart.IsChecked == true;
             DisplayTweaks.Apply(_s);
             _s.Save();
             Log.Info($"设置已保存：人数 {_s.MaxControllers}，长期密码 {(_s.LongPasswordHash == null ? "无" : "有")}，"
                      + $"免确认 {_s.LongPasswordNoConsent}，默认只能看 {_s.DefaultViewOnly}，传文件 {_s.AllowFileTransfer}，"
-                     + $"60 帧 {_s.HighFrameRate}，硬件编码 {_s.HardwareEncoding}");
+                     + $"60 帧 {_s.HighFrameRate}，硬件编码 {_s.HardwareEncoding}，"
+                     + $"开机启动 {_s.AutoStart}，锁屏后保持在线 {_s.StayOnlineWhenLocked}");
         }
         catch (Exception ex)
         {
