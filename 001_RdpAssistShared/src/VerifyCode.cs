@@ -36,9 +36,9 @@ public static class VerifyCode
 
     /// <summary>
     /// 把用户输入的设备码归一为纯数字。客户端会给码自动加分隔空格（xxx xxx xxx），
-    /// 用户改为手输或粘贴时多半照着样式带上空格、连字符甚至全角空格。服务端按数字精确匹配，
+    /// 用户改为手输或粘贴时多半照着样式带上空格、连字符甚至全角空格、全角数字。服务端按数字精确匹配，
     /// 不在这里归一就会误报"设备不存在"。
     /// </summary>
     public static string NormalizeDeviceCode(string input) =>
-        new(input.Where(char.IsDigit).ToArray());
+        new(input.Where(char.IsDigit).Select(c => (char)('0' + (int)char.GetNumericValue(c))).ToArray());
 }

@@ -99,6 +99,13 @@ public sealed class ControllerService
             var active = new Active(sessionId, host, package);
             _active = active;
             _pending = Guid.Empty;
+            // Ended while the host was probed or logged into: the waiter is gone, so no window opens.
+            if (!_waiting.ContainsKey(sessionId))
+            {
+                _active = null;
+                Cleanup(host);
+                throw new InvalidOperationException("会话已结束");
+            }
             // Not awaited; RunAsync catches its own errors and always cleans up.
             _ = RunAsync(active);
 
@@ -208,12 +215,11 @@ public sealed class ControllerService
     {
         if (m.State != SessionState.Ended) return;
         // A session still waiting for credentials fails its waiter, so ConnectAsync reports why it
-        // ended.
-        if (_waiting.TryGetValue(m.SessionId, out var tcs))
-        {
-            tcs.TrySetException(new InvalidOperationException(DescribeEnd(m)));
+        // ended. Once credentials arrived the waiter is only removed, and ConnectAsync checks for
+        // that before it opens the window.
+        if (_waiting.TryRemove(m.SessionId, out var tcs)
+            && tcs.TrySetException(new InvalidOperationException(DescribeEnd(m))))
             return;
-        }
         if (_active is { } a && a.Id == m.SessionId)
         {
             Log.Info($"会话 {m.SessionId} 已被结束（{m.Reason}），关闭 mstsc");

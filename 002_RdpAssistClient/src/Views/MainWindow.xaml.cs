@@ -29,6 +29,7 @@ public partial class MainWindow : Window
     private string? _verifyCode;     // 开启时生成，关闭即清空
     private AssistBar? _bar;
     private string? _receivedPath;   // 最近收到的文件在哪
+    private bool _closing;           // 退出前的清理已开始
 
     public MainWindow()
     {
@@ -339,20 +340,28 @@ public partial class MainWindow : Window
 
     private async void OnClosing(object? sender, CancelEventArgs e)
     {
+        // Cancel must be set before the first await, because setting it afterwards no longer
+        // stops the close. The window closes again itself once the cleanup below has finished.
+        e.Cancel = true;
+        if (_closing) return;
         if ((_host?.Busy == true || _controller?.Busy == true)
             && MessageBox.Show(this, "正在协助中，退出将断开。确定退出？", "RDP 协助",
                                MessageBoxButton.YesNo) != MessageBoxResult.Yes)
-        {
-            // Cancel must be set before the first await, because setting it afterwards no longer
-            // stops the close.
-            e.Cancel = true;
             return;
+        _closing = true;
+        try
+        {
+            _controller?.Stop();
+            if (_host is not null) await _host.DisconnectAsync();   // 顺便把被控方还原
+            // Runs even when no session was active, restoring any leftover host state.
+            HostService.Recover();
+            if (_link is not null) await _link.DisposeAsync();
+            _identity?.Dispose();
         }
-        _controller?.Stop();
-        if (_host is not null) await _host.DisconnectAsync();   // 顺便把被控方还原
-        // Runs even when no session was active, restoring any leftover host state.
-        HostService.Recover();
-        if (_link is not null) await _link.DisposeAsync();
-        _identity?.Dispose();
+        finally
+        {
+            Closing -= OnClosing;
+            Close();
+        }
     }
 }
