@@ -264,8 +264,7 @@ public sealed class HostService
 
     private void RaiseIfIdle()
     {
-        lock (_gate) if (_sessions.Count > 0 || _pending.Count > 0) return;
-        AllFinished?.Invoke();
+        if (!Busy) AllFinished?.Invoke();
     }
 
     /// <summary>拒绝请求；云端出错只记日志。</summary>

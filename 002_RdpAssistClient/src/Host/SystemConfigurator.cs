@@ -120,10 +120,10 @@ public static class SystemConfigurator
             k?.DeleteValue(state.AccountName, false);
         foreach (var v in state.Values) WriteDword(v.Key, v.Name, v.Original);
         if (state.EnabledRules.Count > 0)
-            PowerShell.Run("Disable-NetFirewallRule -Name " + string.Join(",", state.EnabledRules.Select(Q))
+            PowerShell.Run("Disable-NetFirewallRule -Name " + string.Join(",", state.EnabledRules.Select(TransferShare.Q))
                            + " -ErrorAction SilentlyContinue", Timeout);
         foreach (var n in state.DisabledServices)
-            PowerShell.Run($"Stop-Service {Q(n)} -Force -ErrorAction SilentlyContinue; Set-Service {Q(n)} -StartupType Disabled", Timeout);
+            PowerShell.Run($"Stop-Service {TransferShare.Q(n)} -Force -ErrorAction SilentlyContinue; Set-Service {TransferShare.Q(n)} -StartupType Disabled", Timeout);
         File.Delete(AppPaths.SystemStateFile);
         Log.Info($"远程协助已关闭：删除临时账号 {state.AccountName}，系统设置已还原");
     }
@@ -167,7 +167,7 @@ public static class SystemConfigurator
         // limit and the battery rules, which would otherwise stop or skip a program that stays open.
         PowerShell.Run(enabled
             ? "$u = [Security.Principal.WindowsIdentity]::GetCurrent().Name\n"
-              + $"Register-ScheduledTask -TaskName 'RdpAssist' -Force -Action (New-ScheduledTaskAction -Execute {Q(Environment.ProcessPath!)}) "
+              + $"Register-ScheduledTask -TaskName 'RdpAssist' -Force -Action (New-ScheduledTaskAction -Execute {TransferShare.Q(Environment.ProcessPath!)}) "
               + "-Trigger (New-ScheduledTaskTrigger -AtLogOn -User $u) "
               + "-Principal (New-ScheduledTaskPrincipal -UserId $u -LogonType Interactive -RunLevel Highest) "
               + "-Settings (New-ScheduledTaskSettingsSet -AllowStartIfOnBatteries -DontStopIfGoingOnBatteries -ExecutionTimeLimit ([TimeSpan]::Zero)) | Out-Null"
@@ -239,7 +239,4 @@ public static class SystemConfigurator
 
     private static List<string> Lines(string text) =>
         text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
-
-    /// <summary>Wraps text as a PowerShell single-quoted literal.</summary>
-    private static string Q(string s) => "'" + s.Replace("'", "''") + "'";
 }

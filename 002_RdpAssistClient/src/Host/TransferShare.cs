@@ -22,7 +22,7 @@ public static class TransferShare
     /// Wraps text as a PowerShell single-quoted literal; doubling quotes keeps names like O'Brien
     /// ('O''Brien') from ending the string.
     /// </summary>
-    private static string Q(string s) => "'" + s.Replace("'", "''") + "'";
+    internal static string Q(string s) => "'" + s.Replace("'", "''") + "'";
 
     /// <summary>开共享：文件夹放在用户「下载」目录，注意权限走本机账户全名。</summary>
     public static void Open(string account)
