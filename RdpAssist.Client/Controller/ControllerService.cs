@@ -55,7 +55,7 @@ public sealed class ControllerService
         using var ephemeral = new EphemeralKey();
 
         progress("正在发送请求…");
-        var result = await _link.ConnectAsync(new ConnectRequest(Shared.VerifyCode.NormalizeDeviceCode(deviceCode), secret.Trim(), ephemeral.PublicKey));
+        var result = await _link.ConnectAsync(new ConnectRequest(VerifyCode.NormalizeDeviceCode(deviceCode), secret.Trim(), ephemeral.PublicKey));
         if (!result.Ok) throw new InvalidOperationException(result.Error ?? "连接失败");
         var sessionId = result.SessionId;
         _pending = sessionId;
@@ -93,8 +93,8 @@ public sealed class ControllerService
             Native.CancelIpcConnection(host);
             var rc = Native.AddIpcConnection(host, user, package.Password);
             if (rc != 0) throw new InvalidOperationException(DescribeNetError(rc));
-            Native.WriteCredential(2u, host, user, package.Password);
-            Native.WriteCredential(1u, "TERMSRV/" + host, user, package.Password);
+            Native.WriteCredential(Native.CredTypeDomainPassword, host, user, package.Password);
+            Native.WriteCredential(Native.CredTypeGeneric, "TERMSRV/" + host, user, package.Password);
 
             var active = new Active(sessionId, host, package);
             _active = active;
@@ -126,12 +126,12 @@ public sealed class ControllerService
 
     /// <summary>
     /// 启动并盯住远程窗口（mstsc）进程。
-    /// 窗口关了（或老师点“结束协助”）就清理；
+    /// 窗口关了（或点“结束协助”）就清理；
     /// 对方改了模式，就按新模式再打开一次。
     /// </summary>
     private async Task RunAsync(Active a)
     {
-        var reported = false;    // 确认连上了就告诉后台一次，让学生端由“等对方接入”变成“已进入”
+        var reported = false;    // 确认连上了就告诉后台一次，让会话由“等对方接入”变成“已进入”
         try
         {
             while (!a.Ending)
@@ -203,7 +203,7 @@ public sealed class ControllerService
         var a = _active;
         if (a is null || a.Package.FileShare is null) throw new InvalidOperationException("本次协助不能传文件");
 
-        var dest = RdpAssist.Client.Host.TransferShare.UniquePath(a.ShareRoot, path);
+        var dest = TransferShare.UniquePath(a.ShareRoot, path);
         await Task.Run(() => File.Copy(path, dest));
         var name = Path.GetFileName(dest);
         await _link.SendPeerCommandAsync(a.Id, "file-offer", name);   // 复制完成后再告诉对方
@@ -252,9 +252,9 @@ public sealed class ControllerService
                 {
                     // 对方发来文件：从共享目录的“发给对方”里取，放到下载\RdpAssist
                     var name = Path.GetFileName(m.Arg);
-                    var source = Path.Combine(a.ShareRoot, "发给对方", name);
+                    var source = Path.Combine(a.ShareRoot, TransferShare.OutgoingFolder, name);
                     Directory.CreateDirectory(ReceiveFolder);
-                    var dest = RdpAssist.Client.Host.TransferShare.UniquePath(ReceiveFolder, name);
+                    var dest = TransferShare.UniquePath(ReceiveFolder, name);
                     Notice?.Invoke("正在接收：" + name + "…", null);
                     await Task.Run(() => File.Copy(source, dest));
                     Log.Info("已接收文件 " + name);
@@ -263,7 +263,7 @@ public sealed class ControllerService
                     break;
                 }
                 case "file-received" when m.Arg is not null:
-                    Notice?.Invoke("对方已收到：" + Path.GetFileName(m.Arg), null);       // 老师传的文件，对方确认了
+                    Notice?.Invoke("对方已收到：" + Path.GetFileName(m.Arg), null);       // 我们传的文件，对方确认了
                     break;
             }
         }
@@ -288,7 +288,7 @@ public sealed class ControllerService
         public string Host { get; } = host;
         public CredentialPackage Package { get; } = pkg;
         public string ShareRoot => @"\\" + Host + @"\" + Package.FileShare;
-        public bool ViewOnly { get; set; } = pkg.ViewOnly;   // 可变：对方先后改模式会让老师的窗口跟着切换
+        public bool ViewOnly { get; set; } = pkg.ViewOnly;   // 可变：对方先后改模式会让我们的窗口跟着切换
         public Process? Mstsc { get; set; }
         public bool Relaunch { get; set; }
         public bool Ending { get; set; }
@@ -342,8 +342,8 @@ public sealed class ControllerService
     private static void Cleanup(string host)
     {
         Native.CancelIpcConnection(host);
-        Native.DeleteCredential(2u, host);
-        Native.DeleteCredential(1u, "TERMSRV/" + host);
+        Native.DeleteCredential(Native.CredTypeDomainPassword, host);
+        Native.DeleteCredential(Native.CredTypeGeneric, "TERMSRV/" + host);
         // Runs last, so if a disconnect or delete throws, the host stays listed and Recover tries
         // it again.
         ForgetCleanup(host);
