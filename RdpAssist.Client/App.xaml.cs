@@ -1,5 +1,7 @@
+using System.Diagnostics;
 using System.Threading;
 using System.Windows;
+using System.Windows.Threading;
 using RdpAssist.Client.Infrastructure;
 using RdpAssist.Client.Views;
 
@@ -33,14 +35,14 @@ public partial class App : Application
         DispatcherUnhandledException += OnUnhandled;
         AppDomain.CurrentDomain.UnhandledException += (_, a) => Log.Error("未处理异常", a.ExceptionObject as Exception);
         TaskScheduler.UnobservedTaskException += (_, a) => { Log.Error("未观察的任务异常", a.Exception); a.SetObserved(); };
-        Log.Info($"启动 {typeof(App).Assembly.GetName().Version}，会话 {System.Diagnostics.Process.GetCurrentProcess().SessionId}");
+        Log.Info($"启动 {typeof(App).Assembly.GetName().Version}，会话 {Process.GetCurrentProcess().SessionId}");
 
         var window = new MainWindow();
         MainWindow = window;
         window.Show();
     }
 
-    private static void OnUnhandled(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
+    private static void OnUnhandled(object sender, DispatcherUnhandledExceptionEventArgs e)
     {
         Log.Error("界面异常", e.Exception);
         MessageBox.Show(e.Exception.Message, "RDP 协助", MessageBoxButton.OK, MessageBoxImage.Error);

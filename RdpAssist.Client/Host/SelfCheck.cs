@@ -1,6 +1,8 @@
 using System.Diagnostics;
+using System.DirectoryServices.AccountManagement;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Text;
 using Microsoft.Win32;
 using RdpAssist.Client.Infrastructure;
 
@@ -47,7 +49,7 @@ public static class SelfCheck
     {
         // When assistance is not enabled, the account and port 445 checks are skipped as well.
         if (stored == null) { Add(r, Level.Info, "远程协助", "本机未开启（只协助别人时不需要开启）"); return; }
-        var keys = new[]
+        var keys = new (string Key, string Name, int Expected, string Label)[]
         {
             (@"SYSTEM\CurrentControlSet\Control\Terminal Server", "fDenyTSConnections", 0, "允许远程桌面"),
             (@"SYSTEM\CurrentControlSet\Control\Terminal Server", "AllowRemoteRPC", 1, "AllowRemoteRPC"),
@@ -56,22 +58,20 @@ public static class SelfCheck
              "LocalAccountTokenFilterPolicy", 1, "LocalAccountTokenFilterPolicy"),
         };
         var wrong = keys.Where(e => {
-            using var k = Registry.LocalMachine.OpenSubKey(e.Item1);
+            using var k = Registry.LocalMachine.OpenSubKey(e.Key);
             // A setting counts as correct only when the value exists, is stored as an int and
             // equals the expected number. A missing key, a missing value or a string value are all
             // listed as changed.
-            return !(k?.GetValue(e.Item2) is int v && v == e.Item3);
-        }).Select(e => e.Item4).ToList();
+            return !(k?.GetValue(e.Name) is int v && v == e.Expected);
+        }).Select(e => e.Label).ToList();
         Add(r, wrong.Count == 0 ? Level.Ok : Level.Fail, "远程协助配置",
             wrong.Count == 0 ? $"已开启（{stored.CreatedAt.ToLocalTime():yyyy-MM-dd HH:mm}）"
                 : "以下设置被改动（可能是组策略覆盖）：" + string.Join("、", wrong) + "。可以关闭后重新开启");
 
         try
         {
-            using var ctx = new System.DirectoryServices.AccountManagement.PrincipalContext(
-                System.DirectoryServices.AccountManagement.ContextType.Machine);
-            using var u = System.DirectoryServices.AccountManagement.UserPrincipal.FindByIdentity(
-                ctx, System.DirectoryServices.AccountManagement.IdentityType.SamAccountName, stored.AccountName);
+            using var ctx = new PrincipalContext(ContextType.Machine);
+            using var u = UserPrincipal.FindByIdentity(ctx, IdentityType.SamAccountName, stored.AccountName);
             if (u == null) Add(r, Level.Warn, "临时账号", $"{stored.AccountName} 不存在（下次协助时会自动重建）");
             else
             {
@@ -158,7 +158,7 @@ public static class SelfCheck
     /// <summary>把自检结果格式化为可复制的文本。</summary>
     public static string Format(IEnumerable<Item> items)
     {
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         // ToString(3) gives major.minor.build, for example 1.2.3. With no version, only "v" is
         // printed.
         sb.AppendLine($"RDP 协助 自检  {DateTime.Now:yyyy-MM-dd HH:mm:ss}  {Environment.MachineName}  v{typeof(SelfCheck).Assembly.GetName().Version?.ToString(3)}");
@@ -215,9 +215,9 @@ public static class SessionProbe
     public static string[] LanAddresses() => NetworkInterface.GetAllNetworkInterfaces()
         .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
         .Select(n => n.GetIPProperties())
-        .OrderByDescending(p => p.GatewayAddresses.Any(g => g.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork))
+        .OrderByDescending(p => p.GatewayAddresses.Any(g => g.Address.AddressFamily == AddressFamily.InterNetwork))
         .SelectMany(p => p.UnicastAddresses)
-        .Where(a => a.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
+        .Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork)
         .Select(a => a.Address.ToString())
         .Where(a => !a.StartsWith("127.") && !a.StartsWith("169.254."))
         .Distinct().ToArray();

@@ -3,8 +3,10 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 using System.Windows.Threading;
 using RdpAssist.Client.Host;
+using RdpAssist.Client.Infrastructure;
 
 namespace RdpAssist.Client.Views;
 
@@ -65,7 +67,7 @@ public partial class AssistBar : Window
             row.Children.Add(new TextBlock
             {
                 Text = $"{p.ControllerName}（{p.ControllerAddress}）　{(p.ViewOnly ? "只能看" : "可以操作")}",
-                Foreground = System.Windows.Media.Brushes.White,
+                Foreground = Brushes.White,
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 12, 0)
             });
@@ -99,7 +101,7 @@ public partial class AssistBar : Window
             catch (Exception ex)
             {
                 ShowNotice("发送失败：" + ex.Message, null);
-                Infrastructure.Log.Warn("发送文件失败：" + ex.Message);
+                Log.Warn("发送文件失败：" + ex.Message);
             }
         }
     }
@@ -126,7 +128,7 @@ public partial class AssistBar : Window
             Process.Start(new ProcessStartInfo("explorer.exe", File.Exists(target) ? $"/select,\"{target}\"" : $"\"{target}\"")
             { UseShellExecute = false });
         }
-        catch (Exception ex) { Infrastructure.Log.Warn("打开文件夹失败：" + ex.Message); }
+        catch (Exception ex) { Log.Warn("打开文件夹失败：" + ex.Message); }
     }
 
     private void Drag(object sender, MouseButtonEventArgs e)
