@@ -8,7 +8,7 @@ public static class DeviceSignature
 {
     /// <summary>同时绑定协议版本，避免与其他版本的 Hello 报文交叉重放。</summary>
     public static byte[] HelloPayload(Guid deviceId, long timestamp) =>
-        Encoding.ASCII.GetBytes($"rdpassist-hello|{2}|{deviceId:N}|{timestamp}");
+        Encoding.ASCII.GetBytes($"rdpassist-hello|2|{deviceId:N}|{timestamp}");
 
     public static bool Verify(string publicKey, byte[] payload, string signature)
     {

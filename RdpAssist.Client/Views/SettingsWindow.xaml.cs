@@ -7,7 +7,7 @@ namespace RdpAssist.Client.Views;
 
 public partial class SettingsWindow : Window
 {
-    private readonly HostSettings _s;
+    private readonly HostSettings _settings;
     private string? _passwordHash;
     private bool _passwordChanged;
 
@@ -18,18 +18,18 @@ public partial class SettingsWindow : Window
         InitializeComponent();
         // Edits go to a copy, so Cancel or a failed save leaves the caller's settings untouched. A
         // shallow copy is enough because every member is a value or a string.
-        _s = current.Clone();
-        _passwordHash = _s.LongPasswordHash;
-        NoConsent.IsChecked = _s.LongPasswordNoConsent;
+        _settings = current.Clone();
+        _passwordHash = _settings.LongPasswordHash;
+        NoConsent.IsChecked = _settings.LongPasswordNoConsent;
         // Counts outside 1–5 are clamped so the index stays within the five items. For example, 0
         // shows as "1" and 9 shows as "5".
-        MaxControllers.SelectedIndex = Math.Clamp(_s.MaxControllers, 1, 5) - 1;
-        DefaultViewOnly.IsChecked = _s.DefaultViewOnly;
-        AllowFiles.IsChecked = _s.AllowFileTransfer;
-        HighFrameRate.IsChecked = _s.HighFrameRate;
-        HardwareEncoding.IsChecked = _s.HardwareEncoding;
-        AutoStart.IsChecked = _s.AutoStart;
-        StayOnline.IsChecked = _s.StayOnlineWhenLocked;
+        MaxControllers.SelectedIndex = Math.Clamp(_settings.MaxControllers, 1, 5) - 1;
+        DefaultViewOnly.IsChecked = _settings.DefaultViewOnly;
+        AllowFiles.IsChecked = _settings.AllowFileTransfer;
+        HighFrameRate.IsChecked = _settings.HighFrameRate;
+        HardwareEncoding.IsChecked = _settings.HardwareEncoding;
+        AutoStart.IsChecked = _settings.AutoStart;
+        StayOnline.IsChecked = _settings.StayOnlineWhenLocked;
         RefreshPasswordState();
     }
 
@@ -88,14 +88,14 @@ public partial class SettingsWindow : Window
         }
 
         // This is written even when unchanged, so a cleared password is saved as null.
-        _s.LongPasswordHash = _passwordHash;
-        _s.LongPasswordNoConsent = NoConsent.IsChecked == true;
-        _s.MaxControllers = MaxControllers.SelectedIndex + 1;
-        _s.DefaultViewOnly = DefaultViewOnly.IsChecked == true;
-        _s.AllowFileTransfer = AllowFiles.IsChecked == true;
-        _s.HighFrameRate = HighFrameRate.IsChecked == true;
-        _s.HardwareEncoding = HardwareEncoding.IsChecked == true;
-        _s.StayOnlineWhenLocked = StayOnline.IsChecked == true;
+        _settings.LongPasswordHash = _passwordHash;
+        _settings.LongPasswordNoConsent = NoConsent.IsChecked == true;
+        _settings.MaxControllers = MaxControllers.SelectedIndex + 1;
+        _settings.DefaultViewOnly = DefaultViewOnly.IsChecked == true;
+        _settings.AllowFileTransfer = AllowFiles.IsChecked == true;
+        _settings.HighFrameRate = HighFrameRate.IsChecked == true;
+        _settings.HardwareEncoding = HardwareEncoding.IsChecked == true;
+        _settings.StayOnlineWhenLocked = StayOnline.IsChecked == true;
 
         try
         {
@@ -103,22 +103,22 @@ public partial class SettingsWindow : Window
             // stays open and Result stays null. The logon task is touched only when the box
             // changed, and AutoStart is written after that succeeds, so a failure is retried on the
             // next save.
-            if (_s.AutoStart != (AutoStart.IsChecked == true))
+            if (_settings.AutoStart != (AutoStart.IsChecked == true))
                 SystemConfigurator.SetAutoStart(AutoStart.IsChecked == true);
-            _s.AutoStart = AutoStart.IsChecked == true;
-            DisplayTweaks.Apply(_s);
-            _s.Save();
-            Log.Info($"设置已保存：人数 {_s.MaxControllers}，长期密码 {(_s.LongPasswordHash == null ? "无" : "有")}，"
-                     + $"免确认 {_s.LongPasswordNoConsent}，默认只能看 {_s.DefaultViewOnly}，传文件 {_s.AllowFileTransfer}，"
-                     + $"60 帧 {_s.HighFrameRate}，硬件编码 {_s.HardwareEncoding}，"
-                     + $"开机启动 {_s.AutoStart}，锁屏后保持在线 {_s.StayOnlineWhenLocked}");
+            _settings.AutoStart = AutoStart.IsChecked == true;
+            DisplayTweaks.Apply(_settings);
+            _settings.Save();
+            Log.Info($"设置已保存：人数 {_settings.MaxControllers}，长期密码 {(_settings.LongPasswordHash == null ? "无" : "有")}，"
+                     + $"免确认 {_settings.LongPasswordNoConsent}，默认只能看 {_settings.DefaultViewOnly}，传文件 {_settings.AllowFileTransfer}，"
+                     + $"60 帧 {_settings.HighFrameRate}，硬件编码 {_settings.HardwareEncoding}，"
+                     + $"开机启动 {_settings.AutoStart}，锁屏后保持在线 {_settings.StayOnlineWhenLocked}");
         }
         catch (Exception ex)
         {
             MessageBox.Show(this, ex.Message, "保存失败", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
-        Result = _s;
+        Result = _settings;
         DialogResult = true;
     }
 
