@@ -49,21 +49,12 @@ public static class SelfCheck
     {
         // When assistance is not enabled, the account and port 445 checks are skipped as well.
         if (stored == null) { Add(r, Level.Info, "远程协助", "本机未开启（只协助别人时不需要开启）"); return; }
-        var keys = new (string Key, string Name, int Expected, string Label)[]
-        {
-            (@"SYSTEM\CurrentControlSet\Control\Terminal Server", "fDenyTSConnections", 0, "允许远程桌面"),
-            (@"SYSTEM\CurrentControlSet\Control\Terminal Server", "AllowRemoteRPC", 1, "AllowRemoteRPC"),
-            (@"SOFTWARE\Policies\Microsoft\Windows NT\Terminal Services", "Shadow", 2, "影子会话策略"),
-            (@"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System",
-             "LocalAccountTokenFilterPolicy", 1, "LocalAccountTokenFilterPolicy"),
-        };
-        var wrong = keys.Where(e => {
-            using var k = Registry.LocalMachine.OpenSubKey(e.Key);
-            // A setting counts as correct only when the value exists, is stored as an int and
-            // equals the expected number. A missing key, a missing value or a string value are all
-            // listed as changed.
-            return !(k?.GetValue(e.Name) is int v && v == e.Expected);
-        }).Select(e => e.Label).ToList();
+        // A setting counts as correct only when the value exists, is stored as an int and equals
+        // the expected number. A missing key, a missing value or a string value are all listed as
+        // changed.
+        var wrong = SystemConfigurator.Settings
+            .Where(e => SystemConfigurator.ReadDword(e.Key, e.Name) != e.Value)
+            .Select(e => e.Label).ToList();
         Add(r, wrong.Count == 0 ? Level.Ok : Level.Fail, "远程协助配置",
             wrong.Count == 0 ? $"已开启（{stored.CreatedAt.ToLocalTime():yyyy-MM-dd HH:mm}）"
                 : "以下设置被改动（可能是组策略覆盖）：" + string.Join("、", wrong) + "。可以关闭后重新开启");

@@ -25,12 +25,13 @@ public static class SystemConfigurator
     /// <summary>A value under HKLM before Enable changed it; null means it was absent.</summary>
     public sealed record SavedValue(string Key, string Name, int? Original);
 
-    private static readonly (string Key, string Name, int Value)[] Settings =
+    /// <summary>Enable 写入的值；自检按 Label 列出被改动的项。</summary>
+    internal static readonly (string Key, string Name, int Value, string Label)[] Settings =
     [
-        (@"SYSTEM\CurrentControlSet\Control\Terminal Server", "fDenyTSConnections", 0),
-        (@"SYSTEM\CurrentControlSet\Control\Terminal Server", "AllowRemoteRPC", 1),
-        (@"SOFTWARE\Policies\Microsoft\Windows NT\Terminal Services", "Shadow", 2),
-        (@"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System", "LocalAccountTokenFilterPolicy", 1),
+        (@"SYSTEM\CurrentControlSet\Control\Terminal Server", "fDenyTSConnections", 0, "允许远程桌面"),
+        (@"SYSTEM\CurrentControlSet\Control\Terminal Server", "AllowRemoteRPC", 1, "AllowRemoteRPC"),
+        (@"SOFTWARE\Policies\Microsoft\Windows NT\Terminal Services", "Shadow", 2, "影子会话策略"),
+        (@"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System", "LocalAccountTokenFilterPolicy", 1, "LocalAccountTokenFilterPolicy"),
     ];
 
     private const string UserListKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Winlogon\SpecialAccounts\UserList";
