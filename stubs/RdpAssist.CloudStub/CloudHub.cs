@@ -106,7 +106,7 @@ public sealed class CloudHub(CloudState state) : Hub
             s.State = SessionState.Accepted;
             to = s.Controller.ConnectionId;
         }
-        if (to is not null) await Clients.Client(to).SendAsync("CredentialReady", new CredentialReadyMessage(sessionId, envelope));
+        await Push(to, "CredentialReady", new CredentialReadyMessage(sessionId, envelope));
         return true;
     }
 

@@ -70,7 +70,7 @@ public sealed class CloudJobTests : IAsyncLifetime
 
         // 同一地址上换一个全新的云端：它不认识本设备，客户端重新注册一次后上线
         var port = new Uri(_url).Port;
-        for (var i = _owned.Count - 1; i >= 0; i--) await _owned[i].DisposeAsync();
+        await DisposeAsync();
         _owned.Clear();
         await StartStubAsync($"http://127.0.0.1:{port}");
         using var later = DeviceIdentity.Load(_url);
